@@ -61,12 +61,10 @@ namespace InstallApp
                     else
                         data.InstallDate = "Unknown";
 
-                    // A missing publisher falls back to the key name, not "Unknown", so Publisher
-                    // can repeat Name's fallback for the same entry.
                     if (appKey.GetValue("Publisher") != null)
                         data.Publisher = appKey.GetValue("Publisher").ToString();
                     else
-                        data.Publisher = appKeyName;
+                        data.Publisher = "Unknown";
 
                     dataList.Add(data);
                 }
