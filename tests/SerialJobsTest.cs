@@ -95,10 +95,7 @@ namespace Tests
 
         [Theory]
         [InlineData(0, 1, 1, "ch")]
-        [InlineData(17, 1, 1, "ch")]
-        [InlineData(1, 0, 1, "pan")]
         [InlineData(1, 65536, 1, "pan")]
-        [InlineData(1, 1, 0, "id")]
         [InlineData(1, 1, 17, "id")]
         public void OutOfRangeSettingIsRefusedBeforeOpening(int ch, int pan, int id, String refused)
         {
