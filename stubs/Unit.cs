@@ -68,8 +68,9 @@ namespace Unit
         private void Frame()
         {
             // Length of data, CMD1, command, data, checksum.
-            Byte[] frame = new Byte[input.ReadByte() + 4];
-            frame[0] = (Byte)(frame.Length - 4);
+            int length = input.ReadByte();
+            Byte[] frame = new Byte[length + 4];
+            frame[0] = (Byte)length;
             Byte checksum = frame[0];
             for (int i = 1; i < frame.Length; i++)
             {
@@ -95,7 +96,8 @@ namespace Unit
                 case 0x02:
                     payload.Add(frame[3]);
                     payload.Add(frame[4]);
-                    if (memory.ContainsKey(frame[4] << 8 | frame[3])) payload.AddRange(memory[frame[4] << 8 | frame[3]]);
+                    Byte[] stored;
+                    if (memory.TryGetValue(frame[4] << 8 | frame[3], out stored)) payload.AddRange(stored);
                     Console.WriteLine("READ page " + frame[3] + " address " + frame[4]);
                     break;
                 case 0x10:
