@@ -66,8 +66,10 @@ namespace InstallApp
                     else
                         data.Publisher = "Unknown";
 
+                    appKey.Close();
                     dataList.Add(data);
                 }
+                root.Close();
             }
 
             return dataList.ToArray();
