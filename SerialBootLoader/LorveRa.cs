@@ -26,7 +26,7 @@ namespace SerialBootLoader
         const Byte CMD_SPLITDATASIZE = 64;
         const int CMD_DATASIZE_MAX = 3947072;
 
-        const Byte CMD_ADDR_INCREMENT = 0x10;
+        const Byte CMD_PAGE_INCREMENT = 0x10;
         const Byte CMD_PAGE_MAX = 0xf0;
 
 
@@ -235,7 +235,7 @@ namespace SerialBootLoader
                     // byte advances: sixteen 64-byte chunks per address value.
                     if (work_page < CMD_PAGE_MAX)
                     {
-                        work_page += CMD_ADDR_INCREMENT;
+                        work_page += CMD_PAGE_INCREMENT;
                     }
                     else
                     {
