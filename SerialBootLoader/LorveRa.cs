@@ -167,7 +167,7 @@ namespace SerialBootLoader
 
 
 
-            int tmp;
+            int remaining;
 
             // Rejects images above the fixed maximum before any byte is sent.
             if (data.Length > CMD_DATASIZE_MAX)
@@ -246,14 +246,14 @@ namespace SerialBootLoader
 
                     // Bytes still to send after this one; for 150 bytes at i = 63 this gives 86,
                     // so the next buffer holds 64 data bytes, then a final one holds 22.
-                    tmp = data.Length - (int)i - 1;
-                    if (tmp > CMD_SPLITDATASIZE)
+                    remaining = data.Length - (int)i - 1;
+                    if (remaining > CMD_SPLITDATASIZE)
                     {
                         writeparam = new Byte[CMD_SPLITDATASIZE + CMD_ADDR_LEN];         // 64byte + addr data
                     }
                     else
                     {
-                        writeparam = new Byte[CMD_ADDR_LEN + tmp];  //データの長さだけ	
+                        writeparam = new Byte[CMD_ADDR_LEN + remaining];  //データの長さだけ	
                     }
                     cnt = 0;
                 }
