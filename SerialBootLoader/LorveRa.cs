@@ -196,7 +196,7 @@ namespace SerialBootLoader
 
                 // Progress is computed before sending, so it reaches just below 100 on the last
                 // byte.
-                progress = (Double)i / (Double)data.Length * 100;
+                progress = (Double)i / data.Length * 100;
 
 
                 // Cancel aborts mid-image with an exception, leaving the device partly written.
