@@ -390,9 +390,6 @@ namespace SerialBootLoader
 {
     class SlaveSetup : SerialSetting
     {
-        #region Original Setup
-
-
         // 割り当て文字列
         const String SET_COMMAND = "SET";
         const String GET_COMMAND = "GET";
@@ -506,7 +503,5 @@ namespace SerialBootLoader
                 throw new System.Exception("ack");
             }
         }
-
-        #endregion
     }
 }
